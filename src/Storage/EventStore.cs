@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 using HatarakiLog.Agent.Monitoring;
 using Microsoft.Data.Sqlite;
+using ActivityEvent = HatarakiLog.Agent.Monitoring.ActivityEvent;
 
 namespace HatarakiLog.Agent.Storage;
 

@@ -228,7 +228,7 @@ public static class AgentTelemetry
 
     private static string? TryGetInstrumentationKey(string connectionString)
     {
-        var parts = connectionString.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = connectionString.Split(';').Select(part => part.Trim()).Where(part => part.Length > 0);
         foreach (var part in parts)
         {
             const string prefix = "InstrumentationKey=";
