@@ -3,16 +3,19 @@
  * Mono loads it as libuser32.so through LD_LIBRARY_PATH. It answers the four calls that
  * MonitorService makes, from the display in $DISPLAY:
  *   GetForegroundWindow       - the window holding the X input focus (none for the root)
- *   GetWindowThreadProcessId  - its _NET_WM_PID, looked up on it and then on its parents
- *   GetWindowTextW            - its name (XFetchName, ISO 8859-1), as UTF-16
+ *   GetWindowThreadProcessId  - the pid of the X client that owns it (X-Resource extension)
+ *   GetWindowTextW            - its name (_NET_WM_NAME, else WM_NAME in its encoding), as UTF-16
  *   GetLastInputInfo          - the X idle time, against the monotonic clock in ms (TickCount)
- * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXss
+ * Build: gcc -shared -fPIC -o libuser32.so user32.c -lX11 -lXss -lXRes
  */
+#include <iconv.h>
 #include <stdint.h>
+#include <string.h>
 #include <time.h>
 #include <X11/Xlib.h>
-#include <X11/Xatom.h>
+#include <X11/Xutil.h>
 #include <X11/extensions/scrnsaver.h>
+#include <X11/extensions/XRes.h>
 
 typedef struct { uint32_t cbSize; uint32_t dwTime; } LASTINPUTINFO;
 
@@ -32,17 +35,6 @@ static Display *open_display(void)
     return display;
 }
 
-static Window parent_of(Window w)
-{
-    Window root, parent = None, *children = NULL;
-    unsigned int count;
-    if (!XQueryTree(display, w, &root, &parent, &children, &count))
-        return None;
-    if (children)
-        XFree(children);
-    return parent == root ? None : parent;
-}
-
 void *GetForegroundWindow(void)
 {
     Window focus = None;
@@ -57,39 +49,66 @@ void *GetForegroundWindow(void)
 
 uint32_t GetWindowThreadProcessId(void *hwnd, uint32_t *process_id)
 {
+    XResClientIdSpec spec = { (XID)hwnd, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
+    long count = 0;
     uint32_t pid = 0;
-    if (open_display()) {
-        Atom pid_atom = XInternAtom(display, "_NET_WM_PID", False);
-        for (Window w = (Window)hwnd; w != None && !pid; w = parent_of(w)) {
-            Atom type;
-            int format;
-            unsigned long items, after;
-            unsigned char *data = NULL;
-            if (XGetWindowProperty(display, w, pid_atom, 0, 1, False, XA_CARDINAL, &type, &format,
-                                   &items, &after, &data) == Success && data) {
-                if (items == 1 && format == 32)
-                    pid = (uint32_t)*(unsigned long *)data;
-                XFree(data);
-            }
-        }
+    if (open_display() && hwnd && XResQueryClientIds(display, 1, &spec, &count, &ids) == Success) {
+        for (long i = 0; i < count; i++)
+            if (XResGetClientPid(&ids[i]) > 0)
+                pid = (uint32_t)XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(count, ids);
     }
     if (process_id)
         *process_id = pid;
     return pid;
 }
 
+/* Converts a UTF-8 name to UTF-16 into text, of max_count units with the closing 0; returns its length. */
+static int to_utf16(char *name, uint16_t *text, int max_count)
+{
+    size_t in_left = strlen(name), out_left = (size_t)(max_count - 1) * 2;
+    char *out = (char *)text;
+    iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
+    if (cd != (iconv_t)-1) {
+        iconv(cd, &name, &in_left, &out, &out_left);
+        iconv_close(cd);
+    }
+    int length = (int)((uint16_t *)out - text);
+    text[length] = 0;
+    return length;
+}
+
 int GetWindowTextW(void *hwnd, uint16_t *text, int max_count)
 {
-    char *name = NULL;
-    int length = 0;
+    Atom type;
+    int format, length = 0;
+    unsigned long items, after;
+    unsigned char *utf8 = NULL;
+    XTextProperty property;
+    char **list = NULL;
+    int count = 0;
     if (max_count <= 0)
         return 0;
-    if (open_display() && hwnd && XFetchName(display, (Window)hwnd, &name) && name) {
-        for (; name[length] && length < max_count - 1; length++)
-            text[length] = (unsigned char)name[length];
-        XFree(name);
+    text[0] = 0;
+    if (!open_display() || !hwnd)
+        return 0;
+    if (XGetWindowProperty(display, (Window)hwnd, XInternAtom(display, "_NET_WM_NAME", False), 0, 4096,
+                           False, XInternAtom(display, "UTF8_STRING", False), &type, &format, &items,
+                           &after, &utf8) == Success && utf8 && format == 8) {
+        length = to_utf16((char *)utf8, text, max_count);
+        XFree(utf8);
+        return length;
     }
-    text[length] = 0;
+    if (utf8)
+        XFree(utf8);
+    if (!XGetWMName(display, (Window)hwnd, &property))
+        return 0;
+    if (Xutf8TextPropertyToTextList(display, &property, &list, &count) >= Success && count > 0) {
+        length = to_utf16(list[0], text, max_count);
+        XFreeStringList(list);
+    }
+    XFree(property.value);
     return length;
 }
 
