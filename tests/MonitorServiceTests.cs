@@ -52,19 +52,25 @@ public class MonitorServiceTests
     }
 
     [Fact]
-    public void StartRotatesOutEventsPastRetention()
+    public void RotationDeletesOnlyEventsPastRetentionWhenThatBringsTheFileUnderTheSizeLimit()
     {
         using var store = new EventStore(TestFiles.NewPath(".db"));
-        store.Append(new ActivityEvent(DateTimeOffset.Now.AddDays(-EventStore.RetentionDays - 1), "agent_start", "{}"));
-        store.Append(new ActivityEvent(DateTimeOffset.Now.AddDays(-1), "agent_start", "{}"));
+        var padding = "\"" + new string('x', 1 << 20) + "\"";
+        var rows = (int)(EventStore.MaxDatabaseBytes >> 21) + 1;
+        for (var i = 0; i < rows; i++)
+        {
+            store.Append(new ActivityEvent(DateTimeOffset.Now.AddDays(-EventStore.RetentionDays - 1), "agent_start", padding));
+            store.Append(new ActivityEvent(DateTimeOffset.Now.AddDays(-1), "agent_start", padding));
+        }
 
         using (var monitor = new MonitorService(store))
         {
             monitor.Start();
         }
 
-        var older = store.ReadAll().Where(e => e.Timestamp < DateTimeOffset.Now.AddHours(-1)).ToList();
-        Assert.Equal(DateTimeOffset.Now.AddDays(-1).Date, Assert.Single(older).Timestamp.ToLocalTime().Date);
+        store.Rotate(); // as the hourly rotation does
+        var older = store.ReadAll().Where(e => e.Timestamp < DateTimeOffset.Now.AddHours(-1)).Select(e => e.Timestamp.ToLocalTime().Date);
+        Assert.Equal(Enumerable.Repeat(DateTimeOffset.Now.AddDays(-1).Date, rows), older);
     }
 
     private static void Focus(string title)

@@ -187,6 +187,12 @@ public sealed class EventStore : IDisposable
                 "DELETE FROM events WHERE timestamp < $cutoff;",
                 ("$cutoff", FormatTimestamp(cutoff)));
 
+            if (deleted > 0)
+            {
+                Execute("VACUUM;");
+                Execute("PRAGMA wal_checkpoint(TRUNCATE);");
+            }
+
             var guard = 0;
             while (GetDatabaseSizeBytes() > MaxDatabaseBytes && guard++ < 20)
             {
@@ -200,14 +206,14 @@ public sealed class EventStore : IDisposable
                 deleted += ExecuteScalarNonQuery(
                     "DELETE FROM events WHERE id IN (SELECT id FROM events ORDER BY timestamp, id LIMIT $limit);",
                     ("$limit", limit));
-                Execute("PRAGMA wal_checkpoint(TRUNCATE);");
                 Execute("VACUUM;");
+                Execute("PRAGMA wal_checkpoint(TRUNCATE);");
             }
 
             if (deleted > 0)
             {
-                Execute("PRAGMA wal_checkpoint(TRUNCATE);");
                 Execute("VACUUM;");
+                Execute("PRAGMA wal_checkpoint(TRUNCATE);");
                 AgentLog.Info($"Rotate: deleted {deleted} events.");
             }
         }
