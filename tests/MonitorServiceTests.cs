@@ -55,6 +55,7 @@ public class MonitorServiceTests
     public void RotationDeletesOnlyEventsPastRetentionWhenThatBringsTheFileUnderTheSizeLimit()
     {
         using var store = new EventStore(TestFiles.NewPath(".db"));
+        // Old and newer rows of 1 MiB each: together just over the size limit, the newer ones alone under it.
         var padding = "\"" + new string('x', 1 << 20) + "\"";
         var rows = (int)(EventStore.MaxDatabaseBytes >> 21) + 1;
         for (var i = 0; i < rows; i++)
