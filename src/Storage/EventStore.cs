@@ -183,7 +183,7 @@ public sealed class EventStore : IDisposable
             long deleted = 0;
             var cutoff = DateTimeOffset.UtcNow.AddDays(-RetentionDays);
 
-            deleted += ExecuteScalarNonQuery(
+            deleted += ExecuteNonQuery(
                 "DELETE FROM events WHERE timestamp < $cutoff;",
                 ("$cutoff", FormatTimestamp(cutoff)));
 
@@ -203,7 +203,7 @@ public sealed class EventStore : IDisposable
                 }
 
                 var limit = Math.Max(1, total / 10);
-                deleted += ExecuteScalarNonQuery(
+                deleted += ExecuteNonQuery(
                     "DELETE FROM events WHERE id IN (SELECT id FROM events ORDER BY timestamp, id LIMIT $limit);",
                     ("$limit", limit));
                 Execute("VACUUM;");
@@ -248,7 +248,7 @@ public sealed class EventStore : IDisposable
         command.ExecuteNonQuery();
     }
 
-    private long ExecuteScalarNonQuery(string sql, params (string Name, object? Value)[] parameters)
+    private long ExecuteNonQuery(string sql, params (string Name, object? Value)[] parameters)
     {
         using var command = _connection.CreateCommand();
         command.CommandText = sql;
