@@ -58,7 +58,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         exitItem.Click += (_, _) => ConfirmAndExit();
 
         var menu = new ContextMenuStrip();
-        var titleItem = new ToolStripMenuItem($"はたらきログ 記録アプリ v{EventStore.AgentVersion}") { Enabled = false };
+        var titleItem = new ToolStripMenuItem($"{AppTitle} v{EventStore.AgentVersion}") { Enabled = false };
         menu.Items.Add(titleItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(exportItem);
@@ -72,7 +72,7 @@ public sealed class TrayApplicationContext : ApplicationContext
         _notifyIcon = new NotifyIcon
         {
             Icon = LoadTrayIcon(),
-            Text = $"はたらきログ 記録アプリ v{EventStore.AgentVersion} - 記録中",
+            Text = $"{AppTitle} v{EventStore.AgentVersion} - 記録中",
             ContextMenuStrip = menu,
             Visible = true,
         };
@@ -117,7 +117,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                 Title = "ログを出力",
                 FileName = PcmonExporter.BuildDefaultFileName(_store, events),
                 Filter = "HatarakiLog ログ (*.pcmon)|*.pcmon",
-                DefaultExt = ".pcmon".TrimStart('.'),
+                DefaultExt = "pcmon",
                 AddExtension = true,
                 OverwritePrompt = true,
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
