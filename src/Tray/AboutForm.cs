@@ -48,7 +48,7 @@ sealed class AboutForm : Form
             Dock = DockStyle.Fill,
             ColumnCount = 1,
             RowCount = 3,
-            Padding = new Padding(24, IconSize, 24, 24)
+            Padding = new Padding(24, 20, 24, 24)
         };
         for (var index = 0; index < 3; index++)
         {
